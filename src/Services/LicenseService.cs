@@ -75,8 +75,8 @@ namespace ClipboardPro.Services
                     KeyPreview = "…" + stored.Key[^Math.Min(4, stored.Key.Length)..],
                     Email = stored.Email,
                 };
-            var trial = new TrialService();
-            return new LicenseStatus { TrialRemaining = trial.GetTrialRemaining(), TrialExpired = trial.IsTrialExpired() };
+            TimeSpan remaining = new TrialService().GetTrialRemaining();
+            return new LicenseStatus { TrialRemaining = remaining, TrialExpired = remaining == TimeSpan.Zero };
         }
 
         public async Task<ValidationResult> ActivateLicenseAsync(string key, string email)

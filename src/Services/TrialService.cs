@@ -34,8 +34,6 @@ namespace ClipboardPro.Services
             return remaining > TimeSpan.Zero ? remaining : TimeSpan.Zero;
         }
 
-        public bool IsTrialExpired() => GetTrialRemaining() == TimeSpan.Zero;
-
         public int GetTrialPercentUsed() => (int)Math.Clamp(100 * (1 - GetTrialRemaining() / TrialLength), 0, 100);
     }
 }
