@@ -703,32 +703,29 @@ namespace ClipboardPro.Views
         }
         private void CleanupOrphanedImages()
         {
-            try
+            _viewModel.OptimizeDatabase();
+            // Delete orphaned images (not in database)
+            string PreviewImagesDir = System.IO.Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), StringTable.StringEntry24(), StringTable.StringEntry25());
+            if (System.IO.Directory.Exists(PreviewImagesDir))
             {
-                _viewModel.OptimizeDatabase();
-                // Delete orphaned images (not in database)
-                string PreviewImagesDir = System.IO.Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), StringTable.StringEntry24(), StringTable.StringEntry25());
-                if (System.IO.Directory.Exists(PreviewImagesDir))
+                // File names are compared in lower case, since paths on Windows ignore case; a
+                // file in the folder is deleted only when no history item refers to that name.
+                // The history list belongs to the UI thread, so its names are read there.
+                var existingImages = Dispatcher.Invoke(() => _viewModel.AllItems
+                    .Where(item => !string.IsNullOrEmpty(item.ImagePath))
+                    .Select(item => System.IO.Path.GetFileName(item.ImagePath).ToLower())
+                    .ToHashSet());
+                foreach (var file in System.IO.Directory.GetFiles(PreviewImagesDir))
                 {
-                    // File names are compared in lower case, since paths on Windows ignore case; a
-                    // file in the folder is deleted only when no history item refers to that name.
-                    var existingImages = _viewModel.AllItems
-                        .Where(item => !string.IsNullOrEmpty(item.ImagePath))
-                        .Select(item => System.IO.Path.GetFileName(item.ImagePath).ToLower())
-                        .ToHashSet();
-                    foreach (var file in System.IO.Directory.GetFiles(PreviewImagesDir))
+                    string fileName = System.IO.Path.GetFileName(file).ToLower();
+                    if (!existingImages.Contains(fileName))
                     {
-                        string fileName = System.IO.Path.GetFileName(file).ToLower();
-                        if (!existingImages.Contains(fileName))
-                        {
-                            // Files that fail to delete, for example because they are locked, are
-                            // skipped and the loop goes on with the rest.
-                            try { System.IO.File.Delete(file); } catch { }
-                        }
+                        // Files that fail to delete, for example because they are locked, are
+                        // skipped and the loop goes on with the rest.
+                        try { System.IO.File.Delete(file); } catch { }
                     }
                 }
             }
-            catch { }
         }
     }
 }
