@@ -139,7 +139,7 @@ namespace ClipboardPro.Views
             {
                 Style = (System.Windows.Style)Application.Current.Resources[StringTable.StringEntry84()],
                 BorderThickness = new Thickness(0),
-                Background = (System.Windows.Media.Brush)System.Windows.Media.Brushes.Transparent,
+                Background = Brushes.Transparent,
                 VerticalAlignment = VerticalAlignment.Stretch,
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 Padding = new Thickness(12, 0, 0, 0)
