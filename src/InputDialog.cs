@@ -274,11 +274,11 @@ namespace ClipboardPro.Views
             
             // Only the rounded border starts a drag. The transparent 15-pixel padding around it,
             // which holds the drop shadow, does not respond to the mouse.
-            mainBorder.MouseLeftButtonDown += (object _s, System.Windows.Input.MouseButtonEventArgs _e) => 
+            mainBorder.MouseLeftButtonDown += (object _s, System.Windows.Input.MouseButtonEventArgs e) => 
             { 
                 // DragMove throws unless the left button is still down, so the button state is
                 // checked before calling it.
-                if (_e.LeftButton == System.Windows.Input.MouseButtonState.Pressed) DragMove(); 
+                if (e.LeftButton == System.Windows.Input.MouseButtonState.Pressed) DragMove(); 
             };
 
             // Focus is deferred until the window is loaded, because focusing before the visual
