@@ -138,8 +138,7 @@ namespace ClipboardPro.Views
             }
             // Settings are written a second time here, through a new StorageService, after the
             // view model has saved them.
-            var stService = new StorageService();
-            stService.SaveSettings(s);
+            new StorageService().SaveSettings(s);
         }
         // Swallows the mouse wheel while a combobox dropdown is open
         private void OnPreviewMouseWheel(object sender, MouseWheelEventArgs e)
