@@ -345,7 +345,7 @@ namespace ClipboardPro.Views
                 _viewModel.ExportZip(dialog.FileName);
             }
         }
-        private async void FlashToolTip(FrameworkElement button, string originalText, Brush flashBrush)
+        private async void FlashToolTip(FrameworkElement button, string flashText, Brush flashBrush)
         {
             // Capture the current value before overriding so the prior
             // tooltip is restored afterwards instead of null.
@@ -355,7 +355,7 @@ namespace ClipboardPro.Views
                 originalForeground = ctrl.Foreground;
             else if (button is TextBlock tb)
                 originalForeground = tb.Foreground;
-            button.ToolTip = originalText;
+            button.ToolTip = flashText;
             if (button is Control btn2)
                 btn2.Foreground = flashBrush;
             else if (button is TextBlock tb2)
